@@ -21,7 +21,6 @@ namespace SecureScripting.Tests
         {
             var ps = PowerShell.Create();
             ps.AddCommand("Import-Module").AddArgument(ModulePath).Invoke();
-            ps.Commands.Clear();
             return ps;
         }
 
@@ -117,7 +116,6 @@ namespace SecureScripting.Tests
         {
             using var ps = Shell();
             var run = new Dictionary<string, object> { ["InputFile"] = Encrypt(ps, "Write-Error 'soft'; 'after'"), ["Passphrase"] = "secret" };
-            ps.Streams.Error.Clear();
 
             var output = Run(ps, "New-RunAesFile", run);
 
