@@ -55,7 +55,7 @@ namespace SecureScripting
             // File layout, matching New-AesFile: a 32-byte HMAC, a 16-byte salt, a 16-byte IV,
             // then the ciphertext running to end of file.
             byte[] hmac, salt, iv, encryptedScript;
-            using (var fs = new FileStream(InputFile, FileMode.Open))
+            using (var fs = new FileStream(InputFile, FileMode.Open, FileAccess.Read))
             {
                 hmac = new byte[32];
                 salt = new byte[16];
@@ -78,11 +78,12 @@ namespace SecureScripting
             {
                script = aesCrypto.DecryptScript(encryptedScript, Passphrase, salt, iv);
             }
-            catch (CryptographicException cex)
+            catch (CryptographicException)
             {
+                // Reported as the tag failure below, so a padding failure cannot be told apart.
                 ThrowTerminatingError(new ErrorRecord(
-                    cex,
-                    "DecryptionFailed",
+                    new System.Security.SecurityException("HMAC verification failed. Script may have been tampered with."),
+                    "HmacVerificationFailed",
                     ErrorCategory.SecurityError,
                     null));
                 return;

@@ -47,6 +47,13 @@ namespace SecureScripting.Tests
             return Path.Combine(_dir, "script.aes");
         }
 
+        private static void Chattr(string flag, string path)
+        {
+            using var chattr = System.Diagnostics.Process.Start("chattr", new[] { flag, path });
+            chattr.WaitForExit();
+            Assert.Equal(0, chattr.ExitCode);
+        }
+
         [Fact]
         public void EncryptedScriptRunsWithItsParameters()
         {
@@ -54,12 +61,22 @@ namespace SecureScripting.Tests
             string aes = Encrypt(ps, "param($Name, $Count) \"$Name has $Count\"");
             Assert.True(File.Exists(aes));
 
-            var output = Run(ps, "New-RunAesFile", new Dictionary<string, object>
+            // Immutable, so that even root may only read it.
+            Chattr("+i", aes);
+            List<PSObject> output;
+            try
             {
-                ["InputFile"] = aes,
-                ["Passphrase"] = "secret",
-                ["ScriptParameters"] = new System.Collections.Hashtable { ["Name"] = "box", ["Count"] = 3 },
-            });
+                output = Run(ps, "New-RunAesFile", new Dictionary<string, object>
+                {
+                    ["InputFile"] = aes,
+                    ["Passphrase"] = "secret",
+                    ["ScriptParameters"] = new System.Collections.Hashtable { ["Name"] = "box", ["Count"] = 3 },
+                });
+            }
+            finally
+            {
+                Chattr("-i", aes);
+            }
 
             Assert.Equal("box has 3", Assert.Single(output).BaseObject);
         }
@@ -97,8 +114,7 @@ namespace SecureScripting.Tests
             string aes = Encrypt(ps, "'ran'");
             var run = new Dictionary<string, object> { ["InputFile"] = aes, ["Passphrase"] = "wrong" };
             List<PSObject> output = null;
-            Assert.Contains(TerminatingErrorId(() => output = Run(ps, "New-RunAesFile", run)),
-                new[] { "DecryptionFailed", "HmacVerificationFailed" });
+            Assert.Equal("HmacVerificationFailed", TerminatingErrorId(() => output = Run(ps, "New-RunAesFile", run)));
             Assert.Null(output);
 
             byte[] bytes = File.ReadAllBytes(aes);
