@@ -90,32 +90,32 @@ namespace SecureScripting
             }
         }
 
-    public string DecryptScript(byte[] encryptedScript, string passphrase, byte[] salt, byte[] iv)
-    {
-        byte[] key = DeriveKey(passphrase, salt);
-
-        using (var aes = Aes.Create())
+        public string DecryptScript(byte[] encryptedScript, string passphrase, byte[] salt, byte[] iv)
         {
-            aes.KeySize = KeySize;
-            aes.BlockSize = BlockSize;
-            aes.Mode = CipherMode.CBC;
-            aes.Padding = PaddingMode.PKCS7;
-            aes.Key = key;
-            aes.IV = iv;
+            byte[] key = DeriveKey(passphrase, salt);
 
-            using (var ms = new MemoryStream())
+            using (var aes = Aes.Create())
             {
-                // A wrong passphrase or corrupt data usually surfaces here as a
-                // CryptographicException from the padding check when the stream is disposed.
-                using (var cs = new CryptoStream(ms, aes.CreateDecryptor(), CryptoStreamMode.Write))
-                {
-                    cs.Write(encryptedScript, 0, encryptedScript.Length);
-                }
+                aes.KeySize = KeySize;
+                aes.BlockSize = BlockSize;
+                aes.Mode = CipherMode.CBC;
+                aes.Padding = PaddingMode.PKCS7;
+                aes.Key = key;
+                aes.IV = iv;
 
-                // Bytes are decoded as UTF-8 to mirror the encoding used in EncryptScript.
-                return Encoding.UTF8.GetString(ms.ToArray());
+                using (var ms = new MemoryStream())
+                {
+                    // A wrong passphrase or corrupt data usually surfaces here as a
+                    // CryptographicException from the padding check when the stream is disposed.
+                    using (var cs = new CryptoStream(ms, aes.CreateDecryptor(), CryptoStreamMode.Write))
+                    {
+                        cs.Write(encryptedScript, 0, encryptedScript.Length);
+                    }
+
+                    // Bytes are decoded as UTF-8 to mirror the encoding used in EncryptScript.
+                    return Encoding.UTF8.GetString(ms.ToArray());
+                }
             }
         }
-    }
     }
 }

@@ -133,7 +133,7 @@ namespace SecureScripting
         private void ExecuteInCurrentContext(string script, Hashtable scriptParameters)
         {
             WriteVerbose("Executing in current context");
-        	using (PowerShell ps = PowerShell.Create())
+            using (PowerShell ps = PowerShell.Create())
             {
                 ps.AddScript(script);
                 if (scriptParameters != null)
@@ -142,18 +142,18 @@ namespace SecureScripting
                     // Each hashtable key becomes a named parameter, so -ScriptParameters
                     // @{Path='x'} is passed as -Path 'x'.
                     foreach (var key in scriptParameters.Keys)
-					{
-    					string name = key.ToString();
-    					WriteVerbose($"Parameter: -{name}");
-    					ps.AddParameter(name, scriptParameters[key]);
-					}
+                    {
+                        string name = key.ToString();
+                        WriteVerbose($"Parameter: -{name}");
+                        ps.AddParameter(name, scriptParameters[key]);
+                    }
                 }
-            	// Output is written as results arrive from Invoke; errors the script wrote without
-            	// throwing are forwarded afterwards as non-terminating errors.
-            	foreach (var result in ps.Invoke())
-            	{
-                	WriteObject(result);
-            	}
+                // Output is written as results arrive from Invoke; errors the script wrote without
+                // throwing are forwarded afterwards as non-terminating errors.
+                foreach (var result in ps.Invoke())
+                {
+                    WriteObject(result);
+                }
                 if (ps.HadErrors)
                 {
                     foreach (var err in ps.Streams.Error)
