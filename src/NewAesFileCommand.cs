@@ -28,7 +28,7 @@ namespace SecureScripting
             var aesCrypto = new AesCrypto();
 
             string script = File.ReadAllText(InputFile);
-            // The tag is computed over the plaintext, because Run-AesFile verifies it after
+            // The tag is computed over the plaintext, because New-RunAesFile verifies it after
             // decrypting.
             byte[] hmac = aesCrypto.GenerateHmac(script, Passphrase);
 
